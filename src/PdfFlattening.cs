@@ -338,8 +338,37 @@ namespace PdfNET.PdfFlattening
         [Obsolete]
         public bool IsPdfaAddOnInstalled { get { return false; } }
 
+        /// <summary>
+        /// Hooks the end-of-job event that Flatten waits on, and keeps the printer's current
+        /// settings so that each run puts them back.
+        /// </summary>
+        public void Initialize()
+        {
+            this.eDocPort.OnEndDocPort += this.eDocPort_OnEndDocPort;
+
+            this.savedSettings = this.eDocPort.GetXmlString(this.PrinterName);
+
+            this.isInitialized = true;
+        }
+
+        /// <summary>
+        /// Unhooks the event and releases the cached pages and the port; a later Flatten throws
+        /// ObjectDisposedException.
+        /// </summary>
         public void Dispose()
         {
+            if (this.eDocPort != null)
+            {
+                this.eDocPort.OnEndDocPort -= this.eDocPort_OnEndDocPort;
+
+                FinalReleaseComObjects(this.actionPages);
+                FinalReleaseComObjects(this.destinationPages);
+                FinalReleaseComObjects(this.tiffPages);
+                FinalReleaseComObjects(this.layoutPages);
+                FinalReleaseComObject(this.eDocPort);
+
+                this.eDocPort = null;
+            }
         }
 
         /// <summary>
