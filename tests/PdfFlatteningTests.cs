@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Windows.Forms;
 using EDocPort;
 using PdfNET.PdfFlattening;
 using Xunit;
@@ -32,18 +33,26 @@ namespace PdfFlattening.Tests
         }
 
         /// <summary>
+        /// What a command prints.
+        /// </summary>
+        static string Run(string command, string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(command, arguments);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+
+            using (Process p = Process.Start(start))
+            {
+                return p.StandardOutput.ReadToEnd();
+            }
+        }
+
+        /// <summary>
         /// The text that ghostscript reads off one page of a PDF.
         /// </summary>
         static string PageText(string pdf, int page)
         {
-            ProcessStartInfo gs = new ProcessStartInfo("gs", string.Format("-q -dBATCH -dNOPAUSE -sDEVICE=txtwrite -dFirstPage={0} -dLastPage={0} -sOutputFile=- \"{1}\"", page, pdf));
-            gs.UseShellExecute = false;
-            gs.RedirectStandardOutput = true;
-
-            using (Process p = Process.Start(gs))
-            {
-                return p.StandardOutput.ReadToEnd();
-            }
+            return Run("gs", string.Format("-q -dBATCH -dNOPAUSE -sDEVICE=txtwrite -dFirstPage={0} -dLastPage={0} -sOutputFile=- \"{1}\"", page, pdf));
         }
 
         [Fact]
@@ -62,6 +71,41 @@ namespace PdfFlattening.Tests
             Assert.Contains("Page two", PageText(destination, 2));
             Assert.Contains("PdfNET DEMO", PageText(destination, 2));
             Assert.Equal(before, File.ReadAllText(SettingsFile));
+        }
+
+        [Fact]
+        public void FlattenToTifMakesOneBlackAndWhitePageEachAndShowsTheDemoMessage()
+        {
+            string destination = Path.Combine(this.work, "out.tif");
+            string shown = null;
+
+            // Answers the demo message as a user would, from inside its modal loop.
+            using (Timer timer = new Timer())
+            {
+                timer.Interval = 200;
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form form in Application.OpenForms)
+                    {
+                        shown = form.GetType().Name;
+                        form.Close();
+                        return;
+                    }
+                };
+                timer.Start();
+
+                using (PdfNET.PdfFlattening.PdfFlattening f = Initialized())
+                {
+                    f.Flatten(Path.Combine(Beside, "sample.pdf"), destination);
+                }
+            }
+
+            string info = Run("tiffinfo", "\"" + destination + "\"");
+
+            Assert.Contains("MessageBox", shown);
+            Assert.Equal(2, info.Split(new[] { "TIFF Directory" }, StringSplitOptions.None).Length - 1);
+            Assert.Contains("Compression Scheme: CCITT Group 4", info);
+            Assert.Contains("Resolution: 300, 300 pixels/inch", info);
         }
 
         [Fact]

@@ -32,6 +32,16 @@ namespace AcroRd32
                 output += ".pdf";
                 device = "-sDEVICE=pdfwrite -dPreserveAnnots=false";
             }
+            else if (destinationPage.fileType == "TIF B & W")
+            {
+                // One multi-page file, as singlePage = 0 asks.
+                TiffPage tiffPage = port.GetTiffPage(printerName);
+
+                tiffPage.ReadSettings();
+
+                output += ".tif";
+                device = "-sDEVICE=tiffg4 -r" + tiffPage.bwResolution;
+            }
             else
             {
                 return 1;
