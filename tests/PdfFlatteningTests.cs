@@ -11,7 +11,7 @@ using Xunit;
 
 namespace PdfFlattening.Tests
 {
-    public class PdfFlatteningTests
+    public class PdfFlatteningTests : IDisposable
     {
         static readonly string Beside = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string SettingsFile = Path.Combine(PortClass.Folder, "edocprintpro.xml");
@@ -22,6 +22,11 @@ namespace PdfFlattening.Tests
         {
             Directory.CreateDirectory(this.work);
             new PortClass().ApplyXmlString("<printer name=\"eDocPrintPro\"><DestinationPage fileName=\"kept\" fileType=\"TIF B &amp; W\" /></printer>");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(this.work, true);
         }
 
         static PdfNET.PdfFlattening.PdfFlattening Initialized()
