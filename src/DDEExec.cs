@@ -17,6 +17,7 @@ namespace PdfNET.PdfFlattening
         IntPtr hszApp = IntPtr.Zero;
         IntPtr hConv = IntPtr.Zero;
         int processId;
+        DDEHelper.DdeCallbackDelegate callback;
 
         public int Timeout
         {
@@ -35,22 +36,20 @@ namespace PdfNET.PdfFlattening
         }
 
         /// <summary>
-        /// The second assignment overrides the first, so the timeout starts at -1, which becomes
-        /// 0xFFFFFFFF once cast to uint in Exec.
+        /// Exec waits up to 10 seconds for the server's answer by default.
         /// </summary>
         protected DDEExec()
         {
             Timeout = 10000;
-            Timeout = -1;
         }
 
         public DDEExec(string appName, string topic)
             : this()
         {
 
-            // The delegate is built inline and no field holds it, so only the marshaller keeps it
-            // alive while native code may call it.
-            if (DDEHelper.DdeInitialize(out idInst, new DDEHelper.DdeCallbackDelegate(DdeCallback), DDEHelper.APPCMD_CLIENTONLY, 0) != DDEHelper.DMLERR_NO_ERROR)
+            // The field keeps the delegate alive for as long as native code may call it.
+            this.callback = new DDEHelper.DdeCallbackDelegate(DdeCallback);
+            if (DDEHelper.DdeInitialize(out idInst, this.callback, DDEHelper.APPCMD_CLIENTONLY, 0) != DDEHelper.DMLERR_NO_ERROR)
             {
                 throw new InvalidOperationException("Failed to initialize DDE.");
             }
@@ -132,8 +131,8 @@ namespace PdfNET.PdfFlattening
 
         /// <summary>
         /// Builds "[command(a,b)]"; with no args this gives "[command()]". Arguments are joined as
-        /// they are, with no quoting added. Returns false only when the server reports failure;
-        /// exceptions are logged and return true.
+        /// they are, with no quoting added. Returns false when the server reports failure, and when
+        /// an exception is logged.
         /// </summary>
         public bool Exec(string command, params string[] args)
         {
@@ -157,9 +156,8 @@ namespace PdfNET.PdfFlattening
                         cmd += s + ",";
                     }
                 }
-                // TrimEnd drops the trailing comma left by the loop, and also any commas that end
-                // the last argument.
-                cmd = cmd.TrimEnd(',') + @")]";
+                // Drops only the trailing comma left by the loop.
+                cmd = (cmd.EndsWith(",") ? cmd.Remove(cmd.Length - 1) : cmd) + @")]";
 
 
                 // The command is sent as CF_TEXT, so it is encoded as ASCII; non-ASCII characters
@@ -203,7 +201,7 @@ namespace PdfNET.PdfFlattening
             catch (Exception exc)
             {
                 Console.WriteLine("exec exc.: " + exc.Message + "\r\n" + exc.StackTrace);
-                return true;
+                return false;
             }
         }
 

@@ -32,10 +32,7 @@ namespace PdfFlattening.Tests
                 Assert.True(dde.StartApp(Server, arguments, ProcessWindowStyle.Hidden));
                 dde.Connect();
 
-                // The first command is sent without waiting; the second waits for both to be
-                // acknowledged.
                 Assert.True(dde.Exec("Open", "a.pdf", "b"));
-                dde.Timeout = 5000;
                 Assert.True(dde.Exec("Close"));
                 Assert.Equal(new[] { "[Open(a.pdf,b)]", "[Close()]" }, File.ReadAllLines(file));
 
@@ -46,6 +43,23 @@ namespace PdfFlattening.Tests
                 WaitForNoServer();
 
                 Assert.False(dde.Exec("Close"));
+            }
+        }
+
+        [Fact]
+        public void ExecReportsACommandThatTheServerCouldNotTake()
+        {
+            WaitForNoServer();
+
+            using (DDEExec dde = new DDEExec("Viewer", "Control"))
+            {
+                Assert.True(dde.StartApp(Server, "Viewer Control /dev/full", ProcessWindowStyle.Hidden));
+                dde.Connect();
+
+                bool taken = dde.Exec("Open", "a.pdf");
+
+                dde.CloseApp(true);
+                Assert.False(taken);
             }
         }
 

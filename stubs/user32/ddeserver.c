@@ -1,6 +1,7 @@
 /* Stand-in for a DDE server program: "ddeserver <service> <topic> <file>" serves that service and
  * topic over the socket that user32.c's DdeConnect looks for, appends each execute command it
- * receives to <file>, one a line, and acknowledges it. Built with user32.c, which names the socket. */
+ * receives to <file>, one a line, and acknowledges it, or refuses it when it cannot be written.
+ * Built with user32.c, which names the socket. */
 #include <poll.h>
 #include <stdio.h>
 #include <sys/socket.h>
@@ -17,6 +18,7 @@ int main(int argc, char **argv)
     struct pollfd fds[CLIENTS + 1];
     int n = 1, i, j;
     char buf[4096];
+    const char *ack;
     ssize_t got;
     FILE *file;
 
@@ -61,14 +63,14 @@ int main(int argc, char **argv)
                 continue;
             }
 
-            /* Each command is acknowledged once its whole line is in the file. */
+            /* Each command is answered once its whole line is in the file, or could not be written. */
             fwrite(buf, 1, got, file);
-            fflush(file);
+            ack = fflush(file) == 0 && !ferror(file) ? "A" : "N";
             for (j = 0; j < got; j++)
             {
                 if (buf[j] == '\n')
                 {
-                    send(fds[i].fd, "A", 1, MSG_NOSIGNAL);
+                    send(fds[i].fd, ack, 1, MSG_NOSIGNAL);
                 }
             }
         }

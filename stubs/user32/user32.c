@@ -1,7 +1,7 @@
 /* Stand-in for Windows' user32.dll, which is not on these machines: only the calls that the
  * library imports and runs. Built into libuser32.so beside the library, where Mono looks for it.
  * A DDE conversation runs over a Unix-domain socket that its service and topic name; a command is
- * sent as one line, and the server acknowledges each line with one byte. */
+ * sent as one line, and the server answers each line with one byte: A when it took the command. */
 #include <ctype.h>
 #include <poll.h>
 #include <stdio.h>
@@ -81,7 +81,7 @@ conversation *DdeConnect(unsigned int instance, const char *service, const char 
 }
 
 /* Sends an execute command. TIMEOUT_ASYNC returns once it is sent; any other timeout waits that
- * many milliseconds for the server to acknowledge it. NULL when it is not sent or acknowledged. */
+ * many milliseconds for the server to answer it. NULL when it is not sent, answered or taken. */
 void *DdeClientTransaction(const char *data, unsigned int size, conversation *conv, void *item,
                            unsigned int format, unsigned int type, unsigned int timeout, unsigned int *result)
 {
@@ -105,7 +105,7 @@ void *DdeClientTransaction(const char *data, unsigned int size, conversation *co
         }
         conv->pending--;
     }
-    return (void *)1;
+    return timeout == TIMEOUT_ASYNC || ack == 'A' ? (void *)1 : NULL;
 }
 
 /* An execute transaction returns no data to free. */
