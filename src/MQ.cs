@@ -31,8 +31,8 @@ namespace PdfNET.PdfFlattening
         {
             public IntPtr hwnd;
             public uint message;
-            public uint wParam;
-            public uint lParam;
+            public IntPtr wParam;
+            public IntPtr lParam;
             public uint time;
             public POINT pt;
         }
