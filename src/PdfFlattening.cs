@@ -255,9 +255,9 @@ namespace PdfNET.PdfFlattening
                 destinationPage.destinationFolder = Path.GetDirectoryName(destinationFilePath);
 
                 destinationPage.fileExists = EDocPort.savingIfFileExists.Overwrite;
-                // Overwrite plus the saving mode lets the job write to the target without stopping
-                // at an existing file.
-                destinationPage.savingMode = EDocPort.savingMode.PromptForOptions;
+                // Overwrite plus saving directly lets the job write to the target without stopping
+                // at a prompt or an existing file.
+                destinationPage.savingMode = EDocPort.savingMode.SaveDirectly;
 
                 destinationPage.asciiOutput = 0;
 
@@ -529,6 +529,10 @@ namespace PdfNET.PdfFlattening
             }
             catch (Exception ex)
             {
+                // A job that failed or timed out leaves no print process running.
+                if (printProcess != null) try { printProcess.Kill(); }
+                    catch { }
+
                 try
                 {
                     File.Delete(destinationFilePath);

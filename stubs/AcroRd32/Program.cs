@@ -23,6 +23,12 @@ namespace AcroRd32
             actionPage.ReadSettings();
             destinationPage.ReadSettings();
 
+            if (destinationPage.savingMode == savingMode.PromptForOptions)
+            {
+                // Nobody answers the printer's prompt in an unattended run, so nothing is printed.
+                return 1;
+            }
+
             string output = Path.Combine(destinationPage.destinationFolder, destinationPage.fileName);
             string device;
 

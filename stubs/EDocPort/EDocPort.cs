@@ -22,6 +22,7 @@ namespace EDocPort
     public enum savingMode
     {
         PromptForOptions,
+        SaveDirectly,
     }
 
     public enum tiffFormat
