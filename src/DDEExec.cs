@@ -174,9 +174,7 @@ namespace PdfNET.PdfFlattening
 
                 UInt32 dwResult = 0;
 
-                const UInt32 XTYP_EXECUTE = 0x4050;
-
-                IntPtr res = DDEHelper.DdeClientTransaction(pData, cbData, hConv, IntPtr.Zero, DDEHelper.CF_TEXT, XTYP_EXECUTE, (uint)this.Timeout, out dwResult);
+                IntPtr res = DDEHelper.DdeClientTransaction(pData, cbData, hConv, IntPtr.Zero, DDEHelper.CF_TEXT, DDEHelper.XTYP_EXECUTE, (uint)this.Timeout, out dwResult);
 
                 Console.WriteLine("Exec: 2");
 

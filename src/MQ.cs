@@ -45,7 +45,7 @@ namespace PdfNET.PdfFlattening
         {
             MSG msg = new MSG();
 
-            int res = GetMessage(out msg, IntPtr.Zero, (uint)0, (uint)0);
+            int res = GetMessage(out msg, IntPtr.Zero, 0, 0);
 
             if (res > 0)
             {
